@@ -371,6 +371,23 @@ namespace Quadenix.Bootstrapper
             AnimationFallback.Visibility = Visibility.Visible;
         }
 
+        /// <summary>
+        /// Takes the animation view out of the host and disposes it; cleanup faults are only
+        /// logged. Nothing to do when there is no view.
+        /// </summary>
+        private void ReleaseAnimationWebView()
+        {
+            var view = animationView;
+            if (view is null)
+            {
+                return;
+            }
+
+            animationView = null;
+            webViewReady = false;
+            WebView2FailSafe.Release(() => AnimationHost.Children.Remove(view), view.Dispose, view, LogAnimation);
+        }
+
         public void SetAnimationStatus(string message)
         {
             if (AnimationStatusText is not null)

@@ -60,7 +60,7 @@ public sealed partial class TransparencyRawSummaryWindow : Window
         // instances do not share a WebView2 profile.
         var root = WebView2FailSafe.UserDataFolder(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            suffix: "raw",
+            purpose: "raw",
             processId: Process.GetCurrentProcess().Id);
 
         Directory.CreateDirectory(root);

@@ -26,8 +26,8 @@ public sealed class ProgressMapper
     public void Reset() => current = 0;
 
     /// <summary>
-    /// The elapsed-time curve reaches about 6 (of 10) at 20 s and 8 at 32 s. Floor means it never
-    /// shows 10, so the cache band still has room to move.
+    /// The elapsed-time curve reaches about 6 (of 10) at 20 s and 8 at 32 s. It stops at 9, so the
+    /// cache band still has room to move; past about 800 s the curve rounds to exactly 1.0.
     /// </summary>
     public int MapPrepare(double elapsedSeconds)
     {
@@ -35,7 +35,7 @@ public sealed class ProgressMapper
             return Advance(0);
 
         var fraction = 1.0 - Math.Exp(-elapsedSeconds / PrepareTimeConstantSeconds);
-        return Advance((int)Math.Floor(PrepareBandEnd * fraction));
+        return Advance(Math.Min(PrepareBandEnd - 1, (int)Math.Floor(PrepareBandEnd * fraction)));
     }
 
     public int MapCache(int cachePercentage)

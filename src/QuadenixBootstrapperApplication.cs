@@ -26,7 +26,7 @@ public sealed class QuadenixBootstrapperApplication : BootstrapperApplication
     private readonly ProgressMapper progress = new ProgressMapper();
     private readonly HashSet<string> presentPackages = new HashSet<string>(StringComparer.Ordinal);
     private readonly Dictionary<string, int> resolveRetries = new Dictionary<string, int>(StringComparer.Ordinal);
-    private Dispatcher dispatcher = null!;
+    private Dispatcher dispatcher;
     private MainWindow? window;
     private DispatcherTimer? prepareTimer;
     private string? boundSource;

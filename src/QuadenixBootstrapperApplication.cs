@@ -52,8 +52,8 @@ public sealed class QuadenixBootstrapperApplication : BootstrapperApplication
 
     protected override void Run()
     {
-        var log = Formatted("WixBundleLog");
-        NativeCrashHandler.Install(string.IsNullOrWhiteSpace(log) ? string.Empty : Path.ChangeExtension(log, ".dmp"), Log);
+        // Blank when the bundle keeps no log, and Install then does nothing.
+        NativeCrashHandler.Install(Path.ChangeExtension(Formatted("WixBundleLog"), ".dmp"), Log);
 
         dispatcher = Dispatcher.CurrentDispatcher;
         dispatcher.UnhandledException += (_, e) =>

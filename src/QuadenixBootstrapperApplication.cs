@@ -194,16 +194,8 @@ public sealed class QuadenixBootstrapperApplication : BootstrapperApplication
             return;
         }
 
-        finalStatus = args.Status;
-        if (Silent)
+        Conclude(args.Status, () =>
         {
-            dispatcher.InvokeShutdown();
-            return;
-        }
-
-        dispatcher.Invoke(() =>
-        {
-            prepareTimer?.Stop();
             succeeded = true;
             window!.SetProgress(progress.MapComplete(), Phase, currentPackage);
             window.ShowSuccess();
@@ -281,10 +273,16 @@ public sealed class QuadenixBootstrapperApplication : BootstrapperApplication
         return BundleSourcePath.ChooseSource(original, Path.GetTempPath(), File.Exists, NativeShortPath.TryGet);
     }
 
-    /// <summary>
-    /// Called on the engine's thread; the status is the run's exit code.
-    /// </summary>
     private void ShowFailure(int status)
+    {
+        Conclude(status, () => window!.ShowError(InstallerFailureText.ForApplyStatus(status, uninstallMode)));
+    }
+
+    /// <summary>
+    /// Called on the engine's thread; the status is the run's exit code. A silent run ends here,
+    /// otherwise the window shows the outcome.
+    /// </summary>
+    private void Conclude(int status, Action showOutcome)
     {
         finalStatus = status;
         if (Silent)
@@ -296,7 +294,7 @@ public sealed class QuadenixBootstrapperApplication : BootstrapperApplication
         dispatcher.Invoke(() =>
         {
             prepareTimer?.Stop();
-            window!.ShowError(InstallerFailureText.ForApplyStatus(status, uninstallMode));
+            showOutcome();
         });
     }
 

@@ -113,9 +113,10 @@ internal static class NativeCrashHandler
     #region Win32 interop
 
     /// <summary>
-    /// Field order and types must match MINIDUMP_EXCEPTION_INFORMATION, since the struct is passed
-    /// by ref to native code.
+    /// Field order, types and dbghelp's 4-byte packing must match MINIDUMP_EXCEPTION_INFORMATION,
+    /// since the struct is passed by ref to native code.
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct MinidumpExceptionInformation
     {
         public uint ThreadId;

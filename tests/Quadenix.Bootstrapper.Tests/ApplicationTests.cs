@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Quadenix.Bootstrapper;
 using WixToolset.Mba.Core;
 using Xunit;
@@ -57,6 +58,15 @@ public class ApplicationTests
 
         Assert.Equal(CacheOperation.Extract, container.Action);
         Assert.Equal(CacheOperation.Copy, payload.Action);
+    }
+
+    [Fact]
+    public void Crash_dump_exception_information_keeps_dbghelp_packing_so_the_pointer_sits_after_the_thread_id()
+    {
+        var layout = typeof(QuadenixBootstrapperApplication).Assembly.GetType("Quadenix.Bootstrapper.NativeCrashHandler+MinidumpExceptionInformation")!;
+
+        Assert.Equal(4, (int)Marshal.OffsetOf(layout, "ExceptionPointers"));
+        Assert.Equal(8 + IntPtr.Size, Marshal.SizeOf(layout));
     }
 
     private static object CreateThroughAttribute(IEngine engine)

@@ -791,9 +791,10 @@ namespace Quadenix.Bootstrapper
         private void Cancel_OnClick(object sender, RoutedEventArgs e)
         {
             // The host decides whether to close. The window closes only if the host closes it, and
-            // allowClose lets that pass the Closing check.
+            // allowClose lets that pass the Closing check only while the request runs.
             allowClose = true;
             CancelRequested?.Invoke(this, EventArgs.Empty);
+            allowClose = false;
         }
 
         private void Finish_OnClick(object sender, RoutedEventArgs e)

@@ -183,8 +183,8 @@ public sealed class TransparencyViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// When the selected node is hidden by a search it moves to the first visible node. When
-    /// nothing matches, the selection is cleared.
+    /// When the selected node is hidden by a search, or by the collapse that clearing one brings,
+    /// it moves to the first visible node. When nothing matches, the selection is cleared.
     /// </summary>
     private void EnsureSelectionVisible()
     {
@@ -200,7 +200,7 @@ public sealed class TransparencyViewModel : INotifyPropertyChanged
             return;
         }
 
-        if (SelectedNode == null || !SelectedNode.IsVisible)
+        if (SelectedNode == null || !visibleNodes.Contains(SelectedNode))
             SelectNode(visibleNodes[0]);
     }
 

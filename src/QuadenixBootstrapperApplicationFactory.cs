@@ -1,9 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Resources;
-using System.Windows;
-using System.Windows.Threading;
+using System.Text.RegularExpressions;
 using WixToolset.Mba.Core;
 
 namespace Quadenix.Bootstrapper
@@ -52,7 +51,7 @@ namespace Quadenix.Bootstrapper
             return false;
         }
 
-        public static System.Collections.Generic.IReadOnlyList<string> DefaultAsciiFallbackRoots()
+        public static IReadOnlyList<string> DefaultAsciiFallbackRoots()
         {
             // Falls back to C:\Windows when WINDIR is unset or blank, so the list is never empty.
             var windir = Environment.GetEnvironmentVariable("WINDIR");
@@ -75,7 +74,7 @@ namespace Quadenix.Bootstrapper
         /// </summary>
         public static string FirstAsciiRoot(
             string userTempDirectory,
-            System.Collections.Generic.IReadOnlyList<string>? asciiFallbacks = null,
+            IReadOnlyList<string>? asciiFallbacks = null,
             Func<string, string?>? getShortPath = null)
         {
             if (!string.IsNullOrWhiteSpace(userTempDirectory) && !ContainsNonAscii(userTempDirectory))
@@ -198,8 +197,8 @@ namespace Quadenix.Bootstrapper
     public sealed class DataCollectionSummary
     {
         public DataCollectionSummary(
-            System.Collections.Generic.IReadOnlyList<PlainLanguageItem> plainItems,
-            System.Collections.Generic.IReadOnlyList<string> howWeCollect,
+            IReadOnlyList<PlainLanguageItem> plainItems,
+            IReadOnlyList<string> howWeCollect,
             DataCollectionTreeNode root,
             string rawMarkdown)
         {
@@ -209,28 +208,28 @@ namespace Quadenix.Bootstrapper
             RawMarkdown = rawMarkdown;
         }
 
-        public System.Collections.Generic.IReadOnlyList<PlainLanguageItem> PlainItems { get; }
-        public System.Collections.Generic.IReadOnlyList<string> HowWeCollect { get; }
+        public IReadOnlyList<PlainLanguageItem> PlainItems { get; }
+        public IReadOnlyList<string> HowWeCollect { get; }
         public DataCollectionTreeNode Root { get; }
         public string RawMarkdown { get; }
     }
 
     public sealed class PlainLanguageItem
     {
-        public PlainLanguageItem(string title, System.Collections.Generic.IReadOnlyList<string> descriptionLines)
+        public PlainLanguageItem(string title, IReadOnlyList<string> descriptionLines)
         {
             Title = title;
             DescriptionLines = descriptionLines;
         }
 
         public string Title { get; }
-        public System.Collections.Generic.IReadOnlyList<string> DescriptionLines { get; }
+        public IReadOnlyList<string> DescriptionLines { get; }
         /// <summary>
         /// Blank lines are dropped before joining, so a description never holds doubled spaces from
         /// empty entries.
         /// </summary>
         public string Description =>
-            string.Join(" ", System.Linq.Enumerable.Where(DescriptionLines, line => !string.IsNullOrWhiteSpace(line)));
+            string.Join(" ", DescriptionLines.Where(line => !string.IsNullOrWhiteSpace(line)));
     }
 
     public sealed class DataCollectionTreeNode
@@ -238,11 +237,11 @@ namespace Quadenix.Bootstrapper
         public DataCollectionTreeNode(string label)
         {
             Label = label;
-            Children = new System.Collections.Generic.List<DataCollectionTreeNode>();
+            Children = new List<DataCollectionTreeNode>();
         }
 
         public string Label { get; }
-        public System.Collections.Generic.List<DataCollectionTreeNode> Children { get; }
+        public List<DataCollectionTreeNode> Children { get; }
     }
 
     public static class DataCollectionSummaryParser
@@ -278,13 +277,13 @@ namespace Quadenix.Bootstrapper
             return markdown.Substring(startIndex, endIndex - startIndex);
         }
 
-        private static System.Collections.Generic.IReadOnlyList<PlainLanguageItem> ParsePlainLanguageItems(string section)
+        private static IReadOnlyList<PlainLanguageItem> ParsePlainLanguageItems(string section)
         {
-            var items = new System.Collections.Generic.List<PlainLanguageItem>();
+            var items = new List<PlainLanguageItem>();
             var lines = SplitLines(section);
             var inCollectSection = false;
             PlainLanguageItem? current = null;
-            var descriptionLines = new System.Collections.Generic.List<string>();
+            var descriptionLines = new List<string>();
 
             foreach (var raw in lines)
             {
@@ -304,7 +303,7 @@ namespace Quadenix.Bootstrapper
 
                 // Items look like "1) **Title**"; lines after one, up to the next item, become its
                 // description.
-                var match = System.Text.RegularExpressions.Regex.Match(line, @"^\d+\)\s+\*\*(.+)\*\*");
+                var match = Regex.Match(line, @"^\d+\)\s+\*\*(.+)\*\*");
                 if (inCollectSection && match.Success)
                 {
                     if (current != null)
@@ -315,7 +314,7 @@ namespace Quadenix.Bootstrapper
                     }
 
                     current = new PlainLanguageItem(match.Groups[1].Value.Trim(), Array.Empty<string>());
-                    descriptionLines = new System.Collections.Generic.List<string>();
+                    descriptionLines = new List<string>();
                     continue;
                 }
 
@@ -334,11 +333,11 @@ namespace Quadenix.Bootstrapper
             return items;
         }
 
-        private static System.Collections.Generic.IReadOnlyList<string> ParseHowWeCollect(string section)
+        private static IReadOnlyList<string> ParseHowWeCollect(string section)
         {
             var lines = SplitLines(section);
             var inHowSection = false;
-            var bullets = new System.Collections.Generic.List<string>();
+            var bullets = new List<string>();
 
             foreach (var raw in lines)
             {
@@ -394,7 +393,7 @@ namespace Quadenix.Bootstrapper
             // Blank lines are dropped first so they cannot reset the depth stack.
             var allLines = SplitLines(treeBlock).Where(line => !string.IsNullOrWhiteSpace(line)).ToList();
             DataCollectionTreeNode? root = null;
-            var stack = new System.Collections.Generic.List<DataCollectionTreeNode>();
+            var stack = new List<DataCollectionTreeNode>();
 
             foreach (var rawLine in allLines)
             {
@@ -419,7 +418,7 @@ namespace Quadenix.Bootstrapper
                         root.Children.Add(node);
                     }
 
-                    stack = new System.Collections.Generic.List<DataCollectionTreeNode> { node };
+                    stack = new List<DataCollectionTreeNode> { node };
                     continue;
                 }
 
@@ -569,7 +568,7 @@ namespace Quadenix.Bootstrapper
             return true;
         }
 
-        private static System.Collections.Generic.IEnumerable<string> SplitLines(string text)
+        private static IEnumerable<string> SplitLines(string text)
         {
             // Handles both CRLF and LF line endings; empty entries are kept and filtered by
             // callers.

@@ -1,8 +1,7 @@
 namespace Quadenix.Bootstrapper
 {
     /// <summary>
-    /// The member order follows the wizard's flow; code that compares or casts these values depends
-    /// on it.
+    /// The wizard's pages; MainWindow.SetStep shows one page and its footer buttons.
     /// </summary>
     public enum InstallerStep { Welcome, License, Transparency, Progress, Success, Error }
 }

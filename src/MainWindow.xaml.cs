@@ -21,8 +21,8 @@ namespace Quadenix.Bootstrapper
         /// </summary>
         private InstallerStep currentStep;
         /// <summary>
-        /// When true, the Closing handler lets the window close. Set by cancel, success and error;
-        /// it is never reset to false.
+        /// When true, the Closing handler lets the window close. Set by success and error, and by
+        /// cancel only while the host handles the request.
         /// </summary>
         private bool allowClose;
         /// <summary>

@@ -2,11 +2,14 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using WinForms = System.Windows.Forms;
@@ -303,18 +306,18 @@ namespace Quadenix.Bootstrapper
                 SetAnimationStatus("Starting animation...");
                 animationView = new WebView2
                 {
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
-                    VerticalAlignment = System.Windows.VerticalAlignment.Stretch,
+                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                    VerticalAlignment = VerticalAlignment.Stretch,
                 };
 
                 // Keeps the view under the fallback border, which has ZIndex 1, so the mascot
                 // covers it until navigation succeeds.
-                System.Windows.Controls.Panel.SetZIndex(animationView, 0);
+                Panel.SetZIndex(animationView, 0);
                 AnimationHost.Children.Add(animationView);
 
                 // Yields until the dispatcher is idle so the new control can go through layout
                 // before CoreWebView2 is created on it.
-                await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+                await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
                 if (generation != animationInitGeneration)
                 {
                     return;
@@ -411,9 +414,6 @@ namespace Quadenix.Bootstrapper
             try
             {
                 var userDataFolder = GetWebView2UserDataFolder();
-                // GetWebView2UserDataFolder already creates the folder, so this call is redundant
-                // but harmless.
-                Directory.CreateDirectory(userDataFolder);
 
                 // A per-process user data folder lets two installer processes avoid sharing one
                 // WebView2 profile.
@@ -962,7 +962,7 @@ namespace Quadenix.Bootstrapper
             }
         }
 
-        private void TransparencySearch_OnChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void TransparencySearch_OnChanged(object sender, TextChangedEventArgs e)
         {
             transparencyViewModel?.ApplySearch(TransparencySearchBox.Text);
         }
@@ -974,9 +974,9 @@ namespace Quadenix.Bootstrapper
             TransparencySearchBox.Focus();
         }
 
-        private void TransparencySearchBox_OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void TransparencySearchBox_OnKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == System.Windows.Input.Key.Escape)
+            if (e.Key == Key.Escape)
             {
                 TransparencySearchBox.Text = string.Empty;
                 transparencyViewModel?.ApplySearch(string.Empty);
@@ -986,7 +986,7 @@ namespace Quadenix.Bootstrapper
 
         private void TransparencyChip_OnClick(object sender, RoutedEventArgs e)
         {
-            if (sender is System.Windows.Controls.Button button && button.Content is string label)
+            if (sender is Button button && button.Content is string label)
             {
                 TransparencySearchBox.Text = label;
                 transparencyViewModel?.ApplySearch(label);
@@ -1001,15 +1001,15 @@ namespace Quadenix.Bootstrapper
             }
         }
 
-        private void TransparencyTreeItem_OnPreviewMouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void TransparencyTreeItem_OnPreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             // A click on the expand arrow only toggles expansion and must not open the data map.
-            if (e.OriginalSource is System.Windows.Controls.Primitives.ToggleButton)
+            if (e.OriginalSource is ToggleButton)
             {
                 return;
             }
 
-            if (sender is System.Windows.Controls.TreeViewItem item && item.DataContext is TransparencyTreeNodeViewModel node)
+            if (sender is TreeViewItem item && item.DataContext is TransparencyTreeNodeViewModel node)
             {
                 transparencyViewModel?.SelectNode(node);
                 ShowDataMapModal();
@@ -1021,7 +1021,7 @@ namespace Quadenix.Bootstrapper
             HideDataMapModal();
         }
 
-        private void DataMapModalOverlay_OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void DataMapModalOverlay_OnMouseDown(object sender, MouseButtonEventArgs e)
         {
             // Only a click on the dimmed backdrop itself closes the modal. Clicks inside the card
             // are stopped by the card's own handler.
@@ -1031,28 +1031,28 @@ namespace Quadenix.Bootstrapper
             }
         }
 
-        private void DataMapModalCard_OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void DataMapModalCard_OnMouseDown(object sender, MouseButtonEventArgs e)
         {
             e.Handled = true;
         }
 
-        private void DataMapModalOverlay_OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void DataMapModalOverlay_OnKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == System.Windows.Input.Key.Escape)
+            if (e.Key == Key.Escape)
             {
                 HideDataMapModal();
                 e.Handled = true;
             }
         }
 
-        private void TransparencyTree_OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void TransparencyTree_OnKeyDown(object sender, KeyEventArgs e)
         {
             if (transparencyViewModel is null)
             {
                 return;
             }
 
-            if (e.Key == System.Windows.Input.Key.Escape)
+            if (e.Key == Key.Escape)
             {
                 TransparencySearchBox.Text = string.Empty;
                 transparencyViewModel.ApplySearch(string.Empty);
@@ -1060,16 +1060,16 @@ namespace Quadenix.Bootstrapper
                 return;
             }
 
-            if (e.Key == System.Windows.Input.Key.Enter || e.Key == System.Windows.Input.Key.Return)
+            if (e.Key == Key.Enter || e.Key == Key.Return)
             {
                 transparencyViewModel.ToggleSelectedExpansion();
                 e.Handled = true;
                 return;
             }
 
-            if (e.Key == System.Windows.Input.Key.Up || e.Key == System.Windows.Input.Key.Down)
+            if (e.Key == Key.Up || e.Key == Key.Down)
             {
-                var direction = e.Key == System.Windows.Input.Key.Up ? -1 : 1;
+                var direction = e.Key == Key.Up ? -1 : 1;
                 transparencyViewModel.MoveSelection(direction);
                 e.Handled = true;
             }

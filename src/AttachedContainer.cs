@@ -11,7 +11,7 @@ public static class AttachedContainerAcquire
 	/// Match by container id, not display name.
 	/// </summary>
 	public static bool ShouldExtractFromHandle(string packageOrContainerId) =>
-		string.Equals(packageOrContainerId, "WixAttachedContainer", StringComparison.Ordinal);
+		string.Equals(packageOrContainerId, BundleSourcePath.AttachedContainerId, StringComparison.Ordinal);
 }
 
 /// <summary>

@@ -41,7 +41,7 @@ public static class TextBlockMarkdown
             var run = new Run(span.Text);
             // Bold spans render SemiBold rather than Bold.
             if (span.Bold)
-                run.FontWeight = System.Windows.FontWeights.SemiBold;
+                run.FontWeight = FontWeights.SemiBold;
             textBlock.Inlines.Add(run);
         }
     }
